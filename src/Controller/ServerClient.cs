@@ -568,7 +568,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Downloadmeldung geschlossen: " + ((View.DownloadPopUp)sender).Result.ToString());
 
-                switch (((View.DownloadPopUp)sender).Result)
+                switch ((View.DownloadPopUp.DownloadPopUpResult)((View.DownloadPopUp)sender).Result)
                 {
                     case View.DownloadPopUp.DownloadPopUpResult.Abort:
                         ShowInfoPopUp(Resources.Global.txtAbortDownload, Resources.Global.txtAbortDownloadTitle);
@@ -595,7 +595,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Fehlermeldung geschlossen: " + ((View.ErrorPopUp)sender).Result.ToString());
 
-                switch (((View.ErrorPopUp)sender).Result)
+                switch ((View.ErrorPopUp.ErrorPopUpResult)((View.ErrorPopUp)sender).Result)
                 {
                     case View.ErrorPopUp.ErrorPopUpResult.Ok:
                         m_state = ClientStates.Waiting;
@@ -614,7 +614,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Infomeldung geschlossen: " + ((View.InfoPopUp)sender).Result.ToString());
 
-                switch (((View.InfoPopUp)sender).Result)
+                switch ((View.InfoPopUp.InfoPopUpResult)((View.InfoPopUp)sender).Result)
                 {
                     case View.InfoPopUp.InfoPopUpResult.Ok:
                         m_state = ClientStates.Waiting;
@@ -633,7 +633,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Installationsmeldung geschlossen: " + ((View.InstallPopUp)sender).Result.ToString());
 
-                switch (((View.InstallPopUp)sender).Result)
+                switch ((View.InstallPopUp.InstallPopUpResult)((View.InstallPopUp)sender).Result)
                 {
                     case View.InstallPopUp.InstallPopUpResult.Abort:
                         ShowInfoPopUp(Resources.Global.txtAbortInstallation, Resources.Global.txtAbortInstallationTitle);
@@ -660,9 +660,9 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Erfolgsmeldung geschlossen: " + ((View.SuccessPopUp)sender).Result.ToString());
 
-                switch (((View.SuccessPopUp)sender).Result)
+                switch ((View.SuccessPopUp.SuccessPopUpResult)((View.SuccessPopUp)sender).Result)
                 {
-                    case View.SuccessPopUp.SuccessPopUpResult.Ok:
+                    case View.SuccessPopUp.SuccessPopUpResult.Close:
                         m_state = ClientStates.Waiting;
                         break;
                 }
@@ -679,7 +679,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Updatemeldung geschlossen: " + ((View.UpdatePopUp)sender).Result.ToString());
 
-                switch (((View.UpdatePopUp)sender).Result)
+                switch ((View.UpdatePopUp.UpdatePopUpResult)((View.UpdatePopUp)sender).Result)
                 {
                     case View.UpdatePopUp.UpdatePopUpResult.DownloadAndInstall:
                         DownloadLatestFreeRelease();
@@ -707,7 +707,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 m_logger.Info("Vorbereitungsmeldung geschlossen: " + ((View.WaitingPopUp)sender).Result.ToString());
 
-                switch (((View.WaitingPopUp)sender).Result)
+                switch ((View.WaitingPopUp.WaitingPopUpResult)((View.WaitingPopUp)sender).Result)
                 {
                     case View.WaitingPopUp.WaitingPopUpResult.Abort:
                         ShowInfoPopUp(Resources.Global.txtAbortInstallation, Resources.Global.txtAbortInstallationTitle);
@@ -1026,6 +1026,10 @@ namespace DranoNia.AutoUpdate.Controller
             }
             finally
             {
+                // A check that showed nothing, or threw, leaves the client Waiting again.
+                if (m_state == ClientStates.Checking)
+                    m_state = ClientStates.Waiting;
+
                 // The next scheduled time is recalculated even if the check threw, so a failing
                 // check does not fire again on the next 5-second tick.
                 CalculateNextRequest();

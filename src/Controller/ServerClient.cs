@@ -744,10 +744,10 @@ namespace DranoNia.AutoUpdate.Controller
                     switch ((View.FreeUpdateDialog.FreeUpdateDialogResult)((View.FreeUpdateDialog)sender).Result)
                     {
                         case View.FreeUpdateDialog.FreeUpdateDialogResult.SkipThisVersion:
-                            // The skipped version is written to the registry but not to the
-                            // in-memory copy. It takes effect for automatic checks after the
-                            // client is constructed again.
+                            // The skipped version is written to the registry and to the
+                            // in-memory copy, so later automatic checks skip it at once.
                             SetRegistryValue("SkippedVersion", LatestFreeUpdate.VersionNumber);
+                            m_skippedVersion = Version.Parse(LatestFreeUpdate.VersionNumber);
                             m_state = ClientStates.Waiting;
                             break;
 
@@ -781,6 +781,7 @@ namespace DranoNia.AutoUpdate.Controller
                     {
                         case View.PaidUpdateDialog.PaidUpdateDialogResult.SkipThisVersion:
                             SetRegistryValue("SkippedVersion", LatestPaidUpdate.VersionNumber);
+                            m_skippedVersion = Version.Parse(LatestPaidUpdate.VersionNumber);
                             m_state = ClientStates.Waiting;
                             break;
 
@@ -1389,11 +1390,11 @@ namespace DranoNia.AutoUpdate.Controller
 
                                 using (MemoryStream currentFeed = new MemoryStream())
                                 {
-                                    // A fresh temp-file name gives each downloaded feed its own
+                                    // A fresh random file name gives each downloaded feed its own
                                     // file in the work directory. The name is stored in the
                                     // registry before the file is written, because
                                     // LoadLastResponse reads the file through FileName.
-                                    FileName = Path.GetFileName(Path.GetTempFileName());
+                                    FileName = Path.GetRandomFileName();
                                     response.GetResponseStream().CopyTo(currentFeed);
                                     File.WriteAllBytes(Path.Combine(m_parent.WorkDirectory, FileName), currentFeed.ToArray());
 
@@ -1800,6 +1801,7 @@ namespace DranoNia.AutoUpdate.Controller
             private long m_completeTicks;
             private long m_currentTick;
             private ExternalUIHandler m_externalUIHandler;
+            private Exception m_installError;
             private BackgroundWorker m_installer;
             private ServerClient m_parent;
             private BackgroundWorker m_waiter;
@@ -1816,6 +1818,7 @@ namespace DranoNia.AutoUpdate.Controller
                 try
                 {
                     m_abortRequested = false;
+                    m_installError = null;
                     downloadPath = Path.Combine(m_parent.WorkDirectory, Path.GetFileName(m_parent.LatestFreeUpdate.DownloadURL));
                     // The internal UI is silenced so that every progress, action and error message
                     // is routed to MSIEvent through the external handler. That handler drives the
@@ -1823,13 +1826,14 @@ namespace DranoNia.AutoUpdate.Controller
                     Installer.SetInternalUI(InstallUIOptions.Silent | InstallUIOptions.SourceResolutionOnly);
                     m_externalUIHandler = Installer.SetExternalUI(MSIEvent, InstallLogModes.Progress | InstallLogModes.ActionStart | InstallLogModes.Error);
                     // The install runs on the worker thread and blocks until Windows Installer
-                    // returns. Any failure is only logged here, so the completion handler always
-                    // receives the download path as its result.
+                    // returns. A failure is logged and kept, so the completion handler reports it
+                    // as an error and still receives the download path as its result.
                     Installer.InstallProduct(downloadPath, "STP_SHOWREGISTRATION=0");
                 }
                 catch (Exception ex)
                 {
                     m_parent.Logger.Error(ex);
+                    m_installError = ex;
                 }
                 finally
                 {
@@ -1856,7 +1860,7 @@ namespace DranoNia.AutoUpdate.Controller
             {
                 try
                 {
-                    m_parent.InstallationFinished(e);
+                    m_parent.InstallationFinished(new RunWorkerCompletedEventArgs(e.Result, m_installError, e.Cancelled));
 
                     // The file is deleted only after the result has been passed on to the install
                     // window. Both an empty path and a missing file are skipped.
@@ -2004,6 +2008,11 @@ namespace DranoNia.AutoUpdate.Controller
                     // from starting.
                     throw ex;
                 }
+                finally
+                {
+                    if (mutex != null)
+                        mutex.Dispose();
+                }
             }
 
             private void Waiter_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -2056,8 +2065,8 @@ namespace DranoNia.AutoUpdate.Controller
                     if (File.Exists(downloadPath))
                     {
                         // The signature of the downloaded installer is checked before any
-                        // installation starts. A rejected file is not installed, and only the log
-                        // records it.
+                        // installation starts. A rejected file is not installed, and the user is
+                        // told so through the error popup.
                         if (!Cryption.CheckCertifacte(downloadPath))
                             throw new Exception(Resources.Global.txtSignatureNotAccepted);
 
@@ -2096,6 +2105,12 @@ namespace DranoNia.AutoUpdate.Controller
                 catch (Exception e)
                 {
                     m_parent.Logger.Error(e);
+                    m_parent.ShowErrorPopUp(Resources.Global.txtErrorInstallation, Resources.Global.txtErrorOccurred);
+                }
+                finally
+                {
+                    if (mutex != null)
+                        mutex.Dispose();
                 }
             }
         }

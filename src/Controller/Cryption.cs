@@ -54,7 +54,7 @@ namespace DranoNia.AutoUpdate.Controller
         /// True only when the file carries an Authenticode signature whose certificate verifies
         /// on this computer; an unsigned file, an untrusted certificate or a read error give false.
         /// </summary>
-        public static bool CheckCertifacte(string path)
+        public static bool CheckCertificate(string path)
         {
             try
             {

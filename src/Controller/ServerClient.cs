@@ -2067,7 +2067,7 @@ namespace DranoNia.AutoUpdate.Controller
                         // The signature of the downloaded installer is checked before any
                         // installation starts. A rejected file is not installed, and the user is
                         // told so through the error popup.
-                        if (!Cryption.CheckCertifacte(downloadPath))
+                        if (!Cryption.CheckCertificate(downloadPath))
                             throw new Exception(Resources.Global.txtSignatureNotAccepted);
 
                         // The Windows Installer execution mutex is held while another installation

@@ -64,7 +64,7 @@ namespace DranoNia.AutoUpdate.Tests
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes("MZ kein signiertes Setup"));
 
-            Assert.False(Cryption.CheckCertifacte(path));
+            Assert.False(Cryption.CheckCertificate(path));
             File.Delete(path);
         }
     }

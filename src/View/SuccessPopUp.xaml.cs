@@ -29,13 +29,13 @@ namespace DranoNia.AutoUpdate.View
         {
             // we save the theme colors that are set before the component is loaded
             var lMainThemeColor = (SolidColorBrush)Resources["MainThemeColor"];
-            var lMouseOverThemeColorThemeColor = (SolidColorBrush)Resources["MouseOverThemeColor"];
-            var lPressedThemeColorThemeColor = (SolidColorBrush)Resources["PressedThemeColor"];
+            var lMouseOverThemeColor = (SolidColorBrush)Resources["MouseOverThemeColor"];
+            var lPressedThemeColor = (SolidColorBrush)Resources["PressedThemeColor"];
             InitializeComponent();
             // Put back after InitializeComponent so the colours read before it stay in effect.
             Resources["MainThemeColor"] = lMainThemeColor;
-            Resources["MouseOverThemeColor"] = lMouseOverThemeColorThemeColor;
-            Resources["PressedThemeColor"] = lPressedThemeColorThemeColor;
+            Resources["MouseOverThemeColor"] = lMouseOverThemeColor;
+            Resources["PressedThemeColor"] = lPressedThemeColor;
 
             m_autoClose = new System.Windows.Threading.DispatcherTimer();
             m_autoClose.Tick += AutoClose_Tick;
@@ -85,7 +85,7 @@ namespace DranoNia.AutoUpdate.View
                 }
                 else
                 {
-                    Result = 0; // set by default close (do nothing)
+                    Result = (int)SuccessPopUpResult.Close; // set by default close (do nothing)
                     Done();
                 }
             }
@@ -99,7 +99,7 @@ namespace DranoNia.AutoUpdate.View
             try
             {
                 // set by default close (do nothing)
-                Result = 0;
+                Result = (int)SuccessPopUpResult.Close;
             }
             catch (System.Exception lException)
             {

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using System.ComponentModel;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Collections.Generic;
 using System.Threading;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
@@ -1129,14 +1128,11 @@ namespace DranoNia.AutoUpdate.Controller
 
         public void SetRegistryValue(string name, string value)
         {
-            List<byte> bytes = new List<byte>();
-
             try
             {
-                bytes.AddRange(Encoding.ASCII.GetBytes(value));
                 // Values are always written as binary. GetRegistryValue casts to byte[], so a
                 // value of any other kind falls back to its default.
-                Registry.SetValue(m_registryKeyPath, name, Cryption.EncryptBytes(Compression.CompressBytes(bytes.ToArray()), m_productInformations.Code), RegistryValueKind.Binary);
+                Registry.SetValue(m_registryKeyPath, name, Cryption.EncryptBytes(Compression.CompressBytes(Encoding.ASCII.GetBytes(value)), m_productInformations.Code), RegistryValueKind.Binary);
             }
             catch (Exception e)
             {
@@ -2531,13 +2527,10 @@ namespace DranoNia.AutoUpdate.Controller
 
                         if (applicationPath != string.Empty && File.Exists(applicationPath))
                         {
-                            using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(applicationPath)))
-                            {
-                                // Only the first 500 bytes are checked, which holds the PE header
-                                // for common executables. A file shorter than 500 bytes throws,
-                                // and the method returns -1.
-                                Array.Copy(stream.ToArray(), relevantCode, 500);
-                            }
+                            // Only the first 500 bytes are checked, which holds the PE header
+                            // for common executables. A file shorter than 500 bytes throws, and
+                            // the method returns -1.
+                            Array.Copy(File.ReadAllBytes(applicationPath), relevantCode, 500);
 
                             if (Encoding.UTF8.GetString(relevantCode, 0, relevantCode.Length).Contains(pe_header32))
                                 return 32;
